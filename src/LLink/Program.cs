@@ -69,6 +69,8 @@ namespace LLink
                 Strn = S;
                 if(S[0] == '-')
                 {
+                    if(S.StartsWith("-o"))
+                        Fn = S.Substring(2) + ".xct";
                     continue;
                  }
                 

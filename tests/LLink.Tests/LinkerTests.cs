@@ -63,6 +63,15 @@ namespace LLink.Tests
         }
 
         [Fact]
+        public void OutputOptionNamesTheXct()
+        {
+            TwoModules();
+            Assert.Contains("prog.xct created", Run("a", "b", "-oprog"));
+            Assert.Equal(TwoLinked, File.ReadAllBytes("prog.xct"));
+            Assert.False(File.Exists("a.xct"));
+        }
+
+        [Fact]
         public void NoFileNamePrintsUsage()
         {
             Assert.Contains("Usage: LLink filename1 filename2 ... [-oFileName]", Run());

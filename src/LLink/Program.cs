@@ -66,7 +66,6 @@ namespace LLink
 
             foreach(String S in Flist)
             {
-                Strn = S;
                 if(S[0] == '-')
                 {
                     if(S.StartsWith("-o"))
@@ -78,14 +77,14 @@ namespace LLink
 
                 // check file exist
 
-                if(File.Exists(Strn + ".bin")==false || File.Exists(Strn + ".sym")==false)
+                if(File.Exists(S + ".bin")==false || File.Exists(S + ".sym")==false)
                 {
-                    Console.WriteLine(Strn + " file(s) not found");
+                    Console.WriteLine(S + " file(s) not found");
                     Console.WriteLine();
                     return;
                 }
 
-                Flist2.Add(Strn);
+                Flist2.Add(S);
            }
 
                        // open output file

@@ -172,9 +172,7 @@ namespace LLink
 
                 // adjust start for next file
 
-                Int64 c = new FileInfo(St + ".bin").Length;
-
-                aBase += (Int32)c;
+                aBase += (Int32)new FileInfo(St + ".bin").Length;
 
 
                 // close Binary file

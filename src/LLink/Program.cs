@@ -184,7 +184,7 @@ namespace LLink
 
             O = new BinaryWriter(new FileStream(Fn, FileMode.Open));
 
-                        // correct one byte/two byte addresses
+                        // correct two byte/four byte addresses
 
             foreach (SymbolEntry SE2 in SL2)
             {
